@@ -214,6 +214,7 @@ namespace EyeMoT_GameViewer
 
         private void Init()
         {
+            Bass.BASS_Init(-1, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero);
             radius = 75;
             Heatmap_Radius_slider.Maximum = 150;
             Heatmap_Radius_slider.Value = radius;
@@ -757,6 +758,8 @@ namespace EyeMoT_GameViewer
                 }
 
                 capture = new CvCapture(temp_name + "mp4");
+                handle = Bass.BASS_StreamCreateFile(temp_name + "mp4", 0, 0, BASSFlag.BASS_DEFAULT);
+                Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
 
                 double aquatioTime = maxTime / (double)slider.Maximum;
 
@@ -838,7 +841,6 @@ namespace EyeMoT_GameViewer
                 if (LeftbuttonFlag == false)
                 {
                     ts2 = DateTime.Now - dt;
-                    double act_t = capture.PosFrames / capture.Fps;
 
                     if (slider.Value >= slider.Maximum)
                     {
@@ -902,6 +904,7 @@ namespace EyeMoT_GameViewer
 
                         if (Radiobutton_Num == 0)
                         {
+                            double act_t = capture.PosFrames / capture.Fps;
                             timer_value = act_t + ts2.TotalSeconds - start_time;
 
                             if (timer_value > act_t && act_t != 0)
@@ -1417,13 +1420,13 @@ namespace EyeMoT_GameViewer
                     double aquatioTime = maxTime / (double)slider.Maximum;
 
                     {
-                        cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                        if (Radiobutton_Num == 0) cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
                         TickValue = (ts2.TotalSeconds - start_time) / aquatioTime;
                         ts = DateTime.Now - dt;
                         start_time = ts.TotalSeconds;
 
 
-                        if (capture.FrameCount - 3 < (int)cap_num)
+                        if (Radiobutton_Num == 0 && capture.FrameCount - 3 < (int)cap_num)
                         {
                             slider_text.Text = time[(int)slider.Value].ToString("00.00") + '/' + maxTime.ToString("00.00");
 
@@ -1442,11 +1445,11 @@ namespace EyeMoT_GameViewer
 
 
 
-                        cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
                         try
                         {
                             if (Radiobutton_Num == 0)
                             {
+                                cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
                                 if (Radiobutton_Num == 0)
                                 {
                                     if (capture.FrameCount - 2 > (int)cap_num)
@@ -1800,6 +1803,7 @@ namespace EyeMoT_GameViewer
             VolumeButtonOFF.Visibility = System.Windows.Visibility.Visible;
             VolumeButtonON.Visibility = System.Windows.Visibility.Hidden;
             Volume_flag = false;
+            Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
         }
 
         private void VolumeButtonOFF_Click(object sender, RoutedEventArgs e)
@@ -1807,6 +1811,7 @@ namespace EyeMoT_GameViewer
             VolumeButtonOFF.Visibility = System.Windows.Visibility.Hidden;
             VolumeButtonON.Visibility = System.Windows.Visibility.Visible;
             Volume_flag = true;
+            Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
         }
 
         private void speed_downButton_Click(object sender, RoutedEventArgs e)
