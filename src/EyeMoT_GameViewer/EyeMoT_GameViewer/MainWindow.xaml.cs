@@ -1767,6 +1767,7 @@ namespace EyeMoT_GameViewer
         private void slider_PreviewMouseMove_Gaze_Opacity(object sender, System.Windows.Input.MouseEventArgs e)
         {
             image_gazeplot.Opacity = Gazeplot_Opacity_slider.Value;
+            image_gazeplot2.Opacity = Gazeplot_Opacity_slider.Value;
         }
 
         private void slider_PreviewMouseLeftButtonDown_Gaze_Opacity(object sender, System.Windows.Input.MouseButtonEventArgs e)
