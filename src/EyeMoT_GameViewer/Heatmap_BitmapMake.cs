@@ -258,6 +258,13 @@ namespace EyeMoT_GameViewer
                                                             PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
+                                                        else
+                                                        {
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                            Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = 0;
+                                                        }
 
                                                         if (PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] == 0
                                                             && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0

@@ -1,5 +1,5 @@
 // Stand-in for OpenCvSharp 2's OpenCvSharp.Extensions converters: pixel copies between a 3-channel IplImage
-// and a System.Drawing.Bitmap or a WPF WriteableBitmap (Bgr24).
+// and a System.Drawing.Bitmap or a WPF bitmap (Bgr24).
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -44,6 +44,13 @@ namespace OpenCvSharp.Extensions
             }
             dst.AddDirtyRect(new Int32Rect(0, 0, src.Width, src.Height));
             dst.Unlock();
+        }
+
+        public static unsafe IplImage ToIplImage(BitmapSource src)
+        {
+            IplImage dst = new IplImage(new CvSize(src.PixelWidth, src.PixelHeight), BitDepth.U8, src.Format.BitsPerPixel / 8);
+            src.CopyPixels(new Int32Rect(0, 0, src.PixelWidth, src.PixelHeight), (IntPtr)dst.ImageDataPtr, dst.WidthStep * dst.Height, dst.WidthStep);
+            return dst;
         }
     }
 }

@@ -1512,7 +1512,7 @@ namespace EyeMoT_GameViewer
 
                 double MaxTime = slider.Maximum;
 
-                int MaxFrames = capture.FrameCount;
+                int MaxFrames = Radiobutton_Num == 0 ? capture.FrameCount : 0;
                 int sliderbefore = 0;
                 CvCapture cap = capture;
                 int[,] lut_ = new int[radius * 2 + 1, radius * 2 + 1];
@@ -1552,15 +1552,14 @@ namespace EyeMoT_GameViewer
 
                 int alpha_before = (int)(Heatmap_Opacity_slider.Value * 255);
 
-                cap.SetCaptureProperty(CaptureProperty.PosMsec, 0);
+                if (Radiobutton_Num == 0) cap.SetCaptureProperty(CaptureProperty.PosMsec, 0);
 
                 progressGrid.Visibility = Visibility.Visible;
                 System.Drawing.Bitmap No_material_Map = new Bitmap(Resolution[0], Resolution[1], System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                 if (Radiobutton_Num == 1)
                 {
-                    frameImg = cap.QueryFrame();
+                    frameImg = WriteableBitmapConverter.ToIplImage(new FormatConvertedBitmap(wb2, PixelFormats.Bgr24, null, 0));
                     convertedImg = frameImg.ToBitmap();
-                    capture.SetCaptureProperty(CaptureProperty.PosMsec, 0);
                 }
 
                 for (int i = 1; i <= MaxTime; i++)

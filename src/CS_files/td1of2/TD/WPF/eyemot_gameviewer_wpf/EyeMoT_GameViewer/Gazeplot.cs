@@ -39,6 +39,9 @@ namespace EyeMoT_GameViewer
             int c_x = 0;
             int c_y = 0;
 
+            int p_x = 0;
+            int p_y = 0;
+
             gazeplot_bitmap = bitmap_before;
 
             Brush brush_ellipse2 = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 0, 200, 255));
@@ -58,6 +61,8 @@ namespace EyeMoT_GameViewer
                         {
                             if (avg_count == 0)
                             {
+                                p_x = c_x;
+                                p_y = c_y;
                                 avg_x += *(ptr + (i_point - 1) * 2);
                                 avg_y += *(ptr + (i_point - 1) * 2 + 1);
 
@@ -87,6 +92,8 @@ namespace EyeMoT_GameViewer
                         {
                             avg_x = avg_x / avg_count;
                             avg_y = avg_y / avg_count;
+                            c_x = p_x;
+                            c_y = p_y;
                         }
                         
                         if (i_point > 1)
