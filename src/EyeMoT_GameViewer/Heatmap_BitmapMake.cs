@@ -17,17 +17,14 @@ namespace EyeMoT_GameViewer
 
         unsafe public int[,] LookupTable(int[,] lut,int radius)
         {
-            int[,] _LUT = lut;
-
             int x=0;
             int z = radius;
             int e = 1 - z;
             double r = 0;
             double r1, r2, r3, r4;
             float A = 0.4F;
-            fixed (int* LUT = &_LUT[0, 0])
+            fixed (int* pointLUT = &lut[0, 0])
             {
-                int* pointLUT = LUT;
                 while (x <= z)
                 {
                     r1 = Math.Pow(z, 2);
@@ -86,7 +83,7 @@ namespace EyeMoT_GameViewer
                     }
                 }
             }
-            return _LUT;
+            return lut;
         }
 
         unsafe public void Calc(float[] Color_a,float[] PointvalueColor,float[,] pointvalue_calc,int[,] CSV_DataXY,int[] Resolution,int before_DataCount,int DataCount,int radius,bool heatmap_bool,
@@ -188,7 +185,7 @@ namespace EyeMoT_GameViewer
                                                             && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] == 0
                                                             && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] == 0)
                                                         {
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 3)] = (byte)(0);
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 3)] = 0;
                                                         }
                                                         else
                                                         {
@@ -270,7 +267,7 @@ namespace EyeMoT_GameViewer
                                                             && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0
                                                             && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] == 0)
                                                         {
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 3)] = (byte)(0);
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 3)] = 0;
                                                         }
                                                         else
                                                         {

@@ -150,16 +150,16 @@ namespace EyeMoT_GameViewer
                         {
                             if (i == 5)
                             {
-                                Resolution[0] = int.Parse((string)Items[0]);
-                                Resolution[1] = int.Parse((string)Items[1]);
+                                Resolution[0] = int.Parse(Items[0]);
+                                Resolution[1] = int.Parse(Items[1]);
                                 pointvalue = new float[Resolution[0], Resolution[1]];
                             }
                             else if (i > 6)
                             {
-                                time[i - 7] = float.Parse((string)Items[0]);
-                                GazeXY[i - 7, 0] = int.Parse((string)Items[1]);
-                                GazeXY[i - 7, 1] = int.Parse((string)Items[2]);
-                                maxTime = float.Parse((string)Items[0]);
+                                time[i - 7] = float.Parse(Items[0]);
+                                GazeXY[i - 7, 0] = int.Parse(Items[1]);
+                                GazeXY[i - 7, 1] = int.Parse(Items[2]);
+                                maxTime = float.Parse(Items[0]);
                             }
                         }
                     }
@@ -275,16 +275,16 @@ namespace EyeMoT_GameViewer
                             {
                                 if (i == 5)
                                 {
-                                    Resolution[0] = int.Parse((string)Items[0]);
-                                    Resolution[1] = int.Parse((string)Items[1]);
+                                    Resolution[0] = int.Parse(Items[0]);
+                                    Resolution[1] = int.Parse(Items[1]);
                                     pointvalue = new float[Resolution[0], Resolution[1]];
                                 }
                                 else if (i > 6)
                                 {
-                                    time[i - 7] = float.Parse((string)Items[0]);
-                                    GazeXY[i - 7, 0] = int.Parse((string)Items[1]);
-                                    GazeXY[i - 7, 1] = int.Parse((string)Items[2]);
-                                    maxTime = float.Parse((string)Items[0]);
+                                    time[i - 7] = float.Parse(Items[0]);
+                                    GazeXY[i - 7, 0] = int.Parse(Items[1]);
+                                    GazeXY[i - 7, 1] = int.Parse(Items[2]);
+                                    maxTime = float.Parse(Items[0]);
                                 }
                             }
                         }
@@ -391,16 +391,16 @@ namespace EyeMoT_GameViewer
                                 {
                                     if (i == 5)
                                     {
-                                        Resolution[0] = int.Parse((string)Items[0]);
-                                        Resolution[1] = int.Parse((string)Items[1]);
+                                        Resolution[0] = int.Parse(Items[0]);
+                                        Resolution[1] = int.Parse(Items[1]);
                                         pointvalue = new float[Resolution[0], Resolution[1]];
                                     }
                                     else if (i > 6)
                                     {
-                                        time[i - 7] = float.Parse((string)Items[0]);
-                                        GazeXY[i - 7, 0] = int.Parse((string)Items[1]);
-                                        GazeXY[i - 7, 1] = int.Parse((string)Items[2]);
-                                        maxTime = float.Parse((string)Items[0]);
+                                        time[i - 7] = float.Parse(Items[0]);
+                                        GazeXY[i - 7, 0] = int.Parse(Items[1]);
+                                        GazeXY[i - 7, 1] = int.Parse(Items[2]);
+                                        maxTime = float.Parse(Items[0]);
                                     }
                                 }
                             }
@@ -575,7 +575,6 @@ namespace EyeMoT_GameViewer
                     if (Heatmap_ViewFlag)
                     {
                         bmp = h_make.HeatMap_BitMap;
-                        bmp = h_make.HeatMap_BitMap;
                     }
                     image_heatmap.Source = heatmap_bitmap;
                     image_heatmap2.Source = heatmap_bitmap;
@@ -675,7 +674,6 @@ namespace EyeMoT_GameViewer
 
 
                     dt = new DateTime(1968, 6, 7);
-                    dt = System.DateTime.Parse("1968/6/7");
                     ts = DateTime.Now - dt;
                     start_time = ts.TotalSeconds;
                     start_flag = true;
@@ -725,8 +723,7 @@ namespace EyeMoT_GameViewer
 
             DrawingVisual dv = new DrawingVisual();
 
-            System.Windows.Media.Brush base_color = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)126, (byte)255, (byte)255, (byte)255));
-            System.Windows.Media.Brush temp_color = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)120, (byte)250, (byte)100));
+            System.Windows.Media.Brush base_color = new SolidColorBrush(System.Windows.Media.Color.FromArgb(126, 255, 255, 255));
             using (DrawingContext dc = dv.RenderOpen())
             {
                 dc.DrawRectangle(base_color, new System.Windows.Media.Pen(base_color, 2), new System.Windows.Rect(0, 0,
@@ -742,15 +739,13 @@ namespace EyeMoT_GameViewer
             if (Line_ViewFlag == true) image_line2.Source = line_bitmap;
             if (Gazeplot_ViewFlag == true) image_gazeplot2.Source = gazeplot_bitmap;
 
-            String save_file = background_name;
-
             try
             {
                 back = new Background();
                 back.Calc(Resolution);
                 image_background.Source = back.background_bitmap;
 
-                String[] items4 = save_file.Split('.');
+                String[] items4 = background_name.Split('.');
                 string temp_name = "";
                 for (int i = 0; i < items4.Length - 1; i++)
                 {
@@ -761,7 +756,7 @@ namespace EyeMoT_GameViewer
                 handle = Bass.BASS_StreamCreateFile(temp_name + "mp4", 0, 0, BASSFlag.BASS_DEFAULT);
                 Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
 
-                double aquatioTime = maxTime / (double)slider.Maximum;
+                double aquatioTime = maxTime / slider.Maximum;
 
                 maxTime = (float)(capture.FrameCount / capture.Fps);
 
@@ -900,7 +895,7 @@ namespace EyeMoT_GameViewer
                     else
                     {
 
-                        double aquatioTime = maxTime / (double)slider.Maximum;
+                        double aquatioTime = maxTime / slider.Maximum;
 
                         if (Radiobutton_Num == 0)
                         {
@@ -922,7 +917,7 @@ namespace EyeMoT_GameViewer
 
                                     if (Radiobutton_Num == 0)
                                     {
-                                        double cap_nums = slider.Value * ((double)capture.FrameCount / slider.Maximum);
+                                        double cap_nums = slider.Value * (capture.FrameCount / slider.Maximum);
 
                                         for (int k = (int)cap_num_before; k < (int)cap_nums; k++)
                                         {
@@ -981,7 +976,7 @@ namespace EyeMoT_GameViewer
 
                                     if (Radiobutton_Num == 0)
                                     {
-                                        double cap_nums = slider.Value * ((double)capture.FrameCount / slider.Maximum);
+                                        double cap_nums = slider.Value * (capture.FrameCount / slider.Maximum);
 
                                         for (int k = (int)cap_num_before; k < (int)cap_nums; k++)
                                         {
@@ -1060,7 +1055,7 @@ namespace EyeMoT_GameViewer
                     {
                         if (Radiobutton_Num == 0)
                         {
-                            cap_num = slider.Value * ((double)capture.FrameCount / slider.Maximum);
+                            cap_num = slider.Value * (capture.FrameCount / slider.Maximum);
                             capture.SetCaptureProperty(CaptureProperty.PosFrames, 0);
 
                             image = capture.QueryFrame();
@@ -1115,7 +1110,7 @@ namespace EyeMoT_GameViewer
 
                                 if (Radiobutton_Num == 0)
                                 {
-                                    double cap_num_temp = slider.Value * ((double)capture.FrameCount / slider.Maximum);
+                                    double cap_num_temp = slider.Value * (capture.FrameCount / slider.Maximum);
 
                                     if (capture.FrameCount - 2 > (int)cap_num_temp)
                                     {
@@ -1157,7 +1152,7 @@ namespace EyeMoT_GameViewer
                             {
                                 if (Radiobutton_Num == 0)
                                 {
-                                    double cap_num_temp = slider.Value * ((double)capture.FrameCount / slider.Maximum);
+                                    double cap_num_temp = slider.Value * (capture.FrameCount / slider.Maximum);
 
                                     if (capture.FrameCount - 2 > (int)cap_num_temp && capture.FrameCount - 1 > (capture.PosFrames))
                                     {
@@ -1213,7 +1208,7 @@ namespace EyeMoT_GameViewer
                     {
                         if (Radiobutton_Num == 0)
                         {
-                            double cap_num_temp = (int)(slider_after - 1 * (((double)capture.FrameCount) / slider.Maximum));
+                            double cap_num_temp = (int)(slider_after - 1 * (capture.FrameCount / slider.Maximum));
                             if (capture.FrameCount - 2 > cap_num_temp)
                             {
                                 capture.SetCaptureProperty(CaptureProperty.PosFrames, capture.FrameCount - 2);
@@ -1332,7 +1327,6 @@ namespace EyeMoT_GameViewer
                 }
                 reverse_flag = true;
                 dt = new DateTime(1968, 6, 7);
-                dt = System.DateTime.Parse("1968/6/7");
                 ts = DateTime.Now - dt;
                 start_time = ts.TotalSeconds;
                 start_flag = true;
@@ -1362,7 +1356,7 @@ namespace EyeMoT_GameViewer
                     {
                         if (Radiobutton_Num == 0)
                         {
-                            cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                            cap_num = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
                             capture.SetCaptureProperty(CaptureProperty.PosMsec, 0);
 
                             if (capture.FrameCount != capture.PosFrames)
@@ -1417,10 +1411,10 @@ namespace EyeMoT_GameViewer
                 else
                 {
 
-                    double aquatioTime = maxTime / (double)slider.Maximum;
+                    double aquatioTime = maxTime / slider.Maximum;
 
                     {
-                        if (Radiobutton_Num == 0) cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                        if (Radiobutton_Num == 0) cap_num = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
                         TickValue = (ts2.TotalSeconds - start_time) / aquatioTime;
                         ts = DateTime.Now - dt;
                         start_time = ts.TotalSeconds;
@@ -1449,7 +1443,7 @@ namespace EyeMoT_GameViewer
                         {
                             if (Radiobutton_Num == 0)
                             {
-                                cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                                cap_num = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
                                 if (Radiobutton_Num == 0)
                                 {
                                     if (capture.FrameCount - 2 > (int)cap_num)
@@ -1669,7 +1663,7 @@ namespace EyeMoT_GameViewer
 
                 try
                 {
-                    int length_cap = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                    int length_cap = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
 
                     capture.SetCaptureProperty(CaptureProperty.PosFrames, length_cap);
 
@@ -1892,7 +1886,7 @@ namespace EyeMoT_GameViewer
             {
 
                 {
-                    cap_num = (int)(slider.Value * ((double)capture.FrameCount / slider.Maximum));
+                    cap_num = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
                     capture.SetCaptureProperty(CaptureProperty.PosFrames, 0);
 
                     image = capture.QueryFrame();
