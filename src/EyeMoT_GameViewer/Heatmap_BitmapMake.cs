@@ -310,7 +310,7 @@ namespace EyeMoT_GameViewer
             byte* data2 = HeatmapImg.ImageDataPtr;//HeatMap用
             int step2 = HeatmapImg.WidthStep;//HeatMap用
 
-            byte* Utiaya2 = BackgroundImg.ImageDataPtr;//背景レイヤ用画像
+            byte* data3 = BackgroundImg.ImageDataPtr;//背景レイヤ用画像
             int step3 = BackgroundImg.WidthStep;
 
             fixed (float* Pointvalue = &pointvalue[0, 0])
@@ -412,16 +412,16 @@ namespace EyeMoT_GameViewer
                                         {
                                             if (data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 2)] == 0 && data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 1)] == 0 && data2[(Resolution[1] - 1- j) * step2 + i * 3] == 0)
                                             {
-                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 2)] = Utiaya2[(Resolution[1] - 1 - j) * step3 + (i * 3 + 2)];
-                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 1)] = Utiaya2[(Resolution[1] - 1 - j) * step3 + (i * 3 + 1)];
-                                                data[(Resolution[1] - 1 - j) * step + i * 3] = Utiaya2[(Resolution[1] - 1 - j) * step3 + i * 3];
+                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 2)] = data3[(Resolution[1] - 1 - j) * step3 + (i * 3 + 2)];
+                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 1)] = data3[(Resolution[1] - 1 - j) * step3 + (i * 3 + 1)];
+                                                data[(Resolution[1] - 1 - j) * step + i * 3] = data3[(Resolution[1] - 1 - j) * step3 + i * 3];
                                             }
                                             else
                                             {
                                                 int color_a = (int)(Color_a_fix[j + i * Resolution[1]] * alpha2 / 255F);
-                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 2)] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 2)] * (color_a) / 255) + (Utiaya2[(Resolution[1] - 1 - j) * step3 + (i * 3 + 2)] * (255 - (color_a)) / 255));
-                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 1)] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 1)] * (color_a) / 255) + (Utiaya2[(Resolution[1] - 1 - j) * step3 + (i * 3 + 1)] * (255 - (color_a)) / 255));
-                                                data[(Resolution[1] - 1 - j) * step + i * 3] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + i * 3] * (color_a) / 255) + (Utiaya2[(Resolution[1] - 1 - j) * step3 + i * 3] * (255 - (color_a)) / 255));
+                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 2)] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 2)] * (color_a) / 255) + (data3[(Resolution[1] - 1 - j) * step3 + (i * 3 + 2)] * (255 - (color_a)) / 255));
+                                                data[(Resolution[1] - 1 - j) * step + (i * 3 + 1)] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + (i * 3 + 1)] * (color_a) / 255) + (data3[(Resolution[1] - 1 - j) * step3 + (i * 3 + 1)] * (255 - (color_a)) / 255));
+                                                data[(Resolution[1] - 1 - j) * step + i * 3] = (byte)((data2[(Resolution[1] - 1 - j) * step2 + i * 3] * (color_a) / 255) + (data3[(Resolution[1] - 1 - j) * step3 + i * 3] * (255 - (color_a)) / 255));
                                             }
                                         }
                                     }

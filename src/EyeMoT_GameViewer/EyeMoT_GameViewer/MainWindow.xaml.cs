@@ -756,11 +756,11 @@ namespace EyeMoT_GameViewer
                 handle = Bass.BASS_StreamCreateFile(temp_name + "mp4", 0, 0, BASSFlag.BASS_DEFAULT);
                 Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
 
-                double aquatioTime = maxTime / slider.Maximum;
+                double tickTime = maxTime / slider.Maximum;
 
                 maxTime = (float)(capture.FrameCount / capture.Fps);
 
-                slider.Maximum = maxTime / aquatioTime;
+                slider.Maximum = maxTime / tickTime;
 
                 wb2 = new WriteableBitmap(Resolution[0], Resolution[1], 96d, 96d, System.Windows.Media.PixelFormats.Bgr24, null);
 
@@ -895,7 +895,7 @@ namespace EyeMoT_GameViewer
                     else
                     {
 
-                        double aquatioTime = maxTime / slider.Maximum;
+                        double tickTime = maxTime / slider.Maximum;
 
                         if (Radiobutton_Num == 0)
                         {
@@ -904,7 +904,7 @@ namespace EyeMoT_GameViewer
 
                             if (timer_value > act_t && act_t != 0)
                             {
-                                TickValue = (ts2.TotalSeconds - start_time) / aquatioTime;
+                                TickValue = (ts2.TotalSeconds - start_time) / tickTime;
                                 ts = DateTime.Now - dt;
                                 start_time = ts.TotalSeconds;
                                 slider_text.Text = act_t.ToString("00.00") + '/' + maxTime.ToString("00.00");
@@ -963,7 +963,7 @@ namespace EyeMoT_GameViewer
                             timer_value = time[(int)slider.Value] + ts2.TotalSeconds - start_time;
                             if (timer_value > time[(int)slider.Value] && time[(int)slider.Value] != 0)
                             {
-                                TickValue = (ts2.TotalSeconds - start_time) / aquatioTime;
+                                TickValue = (ts2.TotalSeconds - start_time) / tickTime;
                                 ts = DateTime.Now - dt;
                                 start_time = ts.TotalSeconds;
                                 slider_text.Text = time[(int)slider.Value].ToString("00.00") + '/' + maxTime.ToString("00.00");
@@ -1411,11 +1411,11 @@ namespace EyeMoT_GameViewer
                 else
                 {
 
-                    double aquatioTime = maxTime / slider.Maximum;
+                    double tickTime = maxTime / slider.Maximum;
 
                     {
                         if (Radiobutton_Num == 0) cap_num = (int)(slider.Value * (capture.FrameCount / slider.Maximum));
-                        TickValue = (ts2.TotalSeconds - start_time) / aquatioTime;
+                        TickValue = (ts2.TotalSeconds - start_time) / tickTime;
                         ts = DateTime.Now - dt;
                         start_time = ts.TotalSeconds;
 
