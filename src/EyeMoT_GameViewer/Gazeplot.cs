@@ -117,6 +117,14 @@ namespace EyeMoT_GameViewer
                     }
                 }
             }
+            if (avg_count > 0)
+            {
+                avg_x = avg_x / avg_count;
+                avg_y = avg_y / avg_count;
+                drawContext.DrawLine(new System.Windows.Media.Pen(Brushes.Black, 2), new System.Windows.Point(p_x, Resolution[1] - p_y), new System.Windows.Point(avg_x, Resolution[1] - avg_y));
+                drawContext.DrawEllipse(brush_ellipse2, new System.Windows.Media.Pen(Brushes.Black, 2), new System.Windows.Point(avg_x, Resolution[1] - avg_y), radius_gap + 3, radius_gap + 3);
+                drawContext.DrawText(new System.Windows.Media.FormattedText(count.ToString(), System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Verdana"), font_size, System.Windows.Media.Brushes.Black), new System.Windows.Point((avg_x - ((font_size / 2) * ((count.ToString()).Length-0.3))), Resolution[1] - avg_y - (font_size / 2)));
+            }
             drawContext.Close();
             gazeplot_bitmap.Render(drawVisual);
         }

@@ -130,68 +130,68 @@ namespace EyeMoT_GameViewer
                                                     {
                                                         if (*(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) < 0)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = *(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] > 0 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 256)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = *(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 256 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 512)
                                                         {
 
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = RColor - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 512 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 768)
                                                         {
 
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 768 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 1024)
                                                         {
 
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = RColor - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = RColor - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 1024)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = 0;
                                                         }
 
-                                                        if (PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] == 0
-                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] == 0
-                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] == 0)
+                                                        if (PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)] == 0
+                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1] == 0
+                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2] == 0)
                                                         {
                                                             BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 3)] = 0;
                                                         }
                                                         else
                                                         {
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)];
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1];
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + (CSVDataXY[all_DataCount * 2] + i) * 4] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3)];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 1];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + (CSVDataXY[all_DataCount * 2] + i) * 4] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[all_DataCount * 2] + i) * 3) + 2];
                                                             BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[all_DataCount * 2] + i) * 4 + 3)] = (byte)Color_a[XY2 + Y2 + i * Resolution[1] + j];
                                                         }                                                       
                                                     }
@@ -222,59 +222,59 @@ namespace EyeMoT_GameViewer
 
                                                         if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] > 0 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 256)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = (int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = RColor;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = (int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = RColor;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = *(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) + Background;
                                                         }
                                                         else if (*(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) >= 256 && *(Pointvalue + (XY2 + Y2 + i * Resolution[1] + j)) < 512)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = RColor - ((int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = RColor - ((int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 512 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 768)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = (int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = (int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 768 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 1024)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = RColor - ((int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = RColor - ((int)Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 1024)
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = RColor + Background;
                                                         }
                                                         else
                                                         {
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
-                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                            PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                             Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = 0;
                                                         }
 
-                                                        if (PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] == 0
-                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0
-                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] == 0)
+                                                        if (PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] == 0
+                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0
+                                                            && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] == 0)
                                                         {
                                                             BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 3)] = 0;
                                                         }
                                                         else
                                                         {
                                                             BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 3)] = (byte)Color_a[XY2 + Y2 + i * Resolution[1] + j];
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)];
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1];
-                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + (CSVDataXY[t * 2] + i) * 4] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + ((CSVDataXY[t * 2] + i) * 4 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1];
+                                                            BitMap[(Resolution[1] - 1 - (j + Y2)) * HeatMap_BitMap.BackBufferStride + (CSVDataXY[t * 2] + i) * 4] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2];
                                                         }
                                                     }
                                                 }
@@ -342,64 +342,64 @@ namespace EyeMoT_GameViewer
                                                 {   //Heatmapを1つのBitMapに描画
                                                     if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 0)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) +((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) +((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
                                                     }
                                                     else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] > 0 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 256)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j];
                                                     }
                                                     else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 256 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 512)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = R_Color - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 256);
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = R_Color;
                                                     }
                                                     else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 512 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 768)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 512;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 255;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = R_Color;
                                                     }
                                                     else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 768 && Pointvalue[XY2 + Y2 + i * Resolution[1] + j] < 1024)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = R_Color - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = R_Color - (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] - 768);
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = R_Color;
                                                     }
                                                     else if (Pointvalue[XY2 + Y2 + i * Resolution[1] + j] >= 1024)
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 255;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = R_Color;
                                                     }
                                                     else
                                                     {
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
-                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] = 0;
+                                                        PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] = 0;
                                                         Color_a_fix[XY2 + Y2 + i * Resolution[1] + j] = 0;
                                                     }
 
-                                                    if (PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)] == 0
-                                                        && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0
-                                                        && PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] == 0)
+                                                    if (PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)] == 0
+                                                        && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1] == 0
+                                                        && PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2] == 0)
                                                     {
                                                     }
                                                     else
                                                     {                      
-                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + ((CSVDataXY[t * 2] + i) * 3 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3)];
-                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + ((CSVDataXY[t * 2] + i) * 3 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1];
-                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + (CSVDataXY[t * 2] + i) * 3] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[1] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2];                                                      
+                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + ((CSVDataXY[t * 2] + i) * 3 + 2)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3)];
+                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + ((CSVDataXY[t * 2] + i) * 3 + 1)] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 1];
+                                                        data2[(Resolution[1] - 1 - (j + Y2)) * step2 + (CSVDataXY[t * 2] + i) * 3] = (byte)PointvalueColor_fix[(Y2 + j) * (Resolution[0] * 3) + ((CSVDataXY[t * 2] + i) * 3) + 2];                                                      
                                                     }
                                                 }
                                             }

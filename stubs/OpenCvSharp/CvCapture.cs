@@ -29,5 +29,9 @@ namespace OpenCvSharp
         public void SetCaptureProperty(CaptureProperty property, double value)
         {
         }
+
+        public void Dispose()
+        {
+        }
     }
 }

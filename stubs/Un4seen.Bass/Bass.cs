@@ -34,6 +34,11 @@ namespace Un4seen.Bass
             return File.Exists(file) ? ++last_handle : 0;
         }
 
+        public static bool BASS_StreamFree(int handle)
+        {
+            return handle != 0;
+        }
+
         public static bool BASS_ChannelPlay(int handle, bool restart)
         {
             return handle != 0;

@@ -125,7 +125,7 @@ namespace EyeMoT_GameViewer
                                 latest_file = s; }
                         }
                     }
-                }catch (System.Exception) { }
+                }catch (System.Exception ex) { System.Windows.MessageBox.Show(ex.Message); }
             }
 
             try
@@ -184,7 +184,7 @@ namespace EyeMoT_GameViewer
                         background_name = latest_file;
                         String[] items3 = background_name.Split('.');
 
-                        FileName.Text = System.IO.Path.GetFileName(items3[0]) + "." + items3[items3.Length - 1];
+                        FileName.Text = System.IO.Path.GetFileName(background_name);
                         slider_before = 0;
                         slider_after = 0;
 
@@ -263,11 +263,11 @@ namespace EyeMoT_GameViewer
                         GazeXY_before = GazeXY;
                         time_before = time;
                     }
-                    GazeXY = new int[data_set.Count - 7, 2];
-                    time = new float[data_set.Count - 7];
-
                     try
                     {
+                        GazeXY = new int[data_set.Count - 7, 2];
+                        time = new float[data_set.Count - 7];
+
                         for (i = 0; i < data_set.Count; i++)
                         {
                             string[] Items = data_set[i].Split(',');
@@ -308,10 +308,10 @@ namespace EyeMoT_GameViewer
                     {
                         csv_flag = true;
 
-                        background_name = sFileNames[0];
+                        background_name = sFileNames[sFileNames.Length - 1];
                         String[] items3 = background_name.Split('.');
 
-                        FileName.Text = System.IO.Path.GetFileName(items3[0]) + "." + items3[items3.Length - 1];
+                        FileName.Text = System.IO.Path.GetFileName(background_name);
 
                         slider_before = 0;
                         slider_after = 0;
@@ -377,13 +377,13 @@ namespace EyeMoT_GameViewer
                             time_before = time;
                         }
 
-                        GazeXY = new int[data_set.Count - 7, 2];
-                        time = new float[data_set.Count - 7];
-
-
-
                         try
                         {
+                            GazeXY = new int[data_set.Count - 7, 2];
+                            time = new float[data_set.Count - 7];
+
+
+
                             for (i = 0; i < data_set.Count; i++)
                             {
                                 string[] Items = data_set[i].Split(',');
@@ -427,7 +427,7 @@ namespace EyeMoT_GameViewer
                             background_name = dlg.FileName;
                             String[] items3 = background_name.Split('.');
 
-                            FileName.Text = System.IO.Path.GetFileName(items3[0]) + "." + items3[items3.Length - 1];
+                            FileName.Text = System.IO.Path.GetFileName(background_name);
 
                             slider_before = 0;
                             slider_after = 0;
@@ -473,12 +473,12 @@ namespace EyeMoT_GameViewer
                 }
                 string savename;
 
-                savename = background_name.Split('.')[0] + "_" + time[(int)slider.Value].ToString();
+                savename = System.IO.Path.ChangeExtension(background_name, null) + "_" + time[(int)slider.Value].ToString();
 
-                if (Heatmap_ViewFlag) savename +=  "_LV";
-                if (!Heatmap_ViewFlag) savename += "_LV_HM";
-                if (!Line_ViewFlag) savename += "_PL";
-                if (!Gazeplot_ViewFlag) savename += "_GP";
+                if (Heatmap_ViewFlag) savename +=  "_LV_HM";
+                if (!Heatmap_ViewFlag) savename += "_LV";
+                if (Line_ViewFlag) savename += "_PL";
+                if (Gazeplot_ViewFlag) savename += "_GP";
 
 
                 savename += ".png";
@@ -497,7 +497,7 @@ namespace EyeMoT_GameViewer
 
 
             }
-            catch (System.Exception) { }
+            catch (System.Exception ex) { System.Windows.MessageBox.Show(ex.Message); }
         }
 
 
@@ -517,7 +517,7 @@ namespace EyeMoT_GameViewer
         {
             SaveFileDialog sfd = new SaveFileDialog();
             string[] items3 = background_name.Split('.');
-            sfd.FileName = System.IO.Path.GetFileName(items3[0]) + ".png";
+            sfd.FileName = System.IO.Path.GetFileNameWithoutExtension(background_name) + ".png";
             sfd.Filter =
             "HTMLファイル(*.html;*.htm)|*.html;*.htm|すべてのファイル(*.*)|*.*";
             sfd.FilterIndex = 2;
@@ -574,7 +574,7 @@ namespace EyeMoT_GameViewer
 
                     if (Heatmap_ViewFlag)
                     {
-                        bmp = h_make.HeatMap_BitMap;
+                        heatmap_bitmap = bmp;
                     }
                     image_heatmap.Source = heatmap_bitmap;
                     image_heatmap2.Source = heatmap_bitmap;
@@ -752,7 +752,9 @@ namespace EyeMoT_GameViewer
                     temp_name = temp_name + items4[i] + ".";
                 }
 
+                if (capture != null) capture.Dispose();
                 capture = new CvCapture(temp_name + "mp4");
+                Bass.BASS_StreamFree(handle);
                 handle = Bass.BASS_StreamCreateFile(temp_name + "mp4", 0, 0, BASSFlag.BASS_DEFAULT);
                 Bass.BASS_ChannelSetAttribute(handle, BASSAttribute.BASS_ATTRIB_VOL, Volume_flag ? 1f : 0f);
 
@@ -780,7 +782,7 @@ namespace EyeMoT_GameViewer
                     back.Calc(Resolution);
                     image_background.Source = back.background_bitmap;
 
-                    using (var stream = new System.IO.FileStream(background_name.Split('.')[0] + ".png", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
+                    using (var stream = new System.IO.FileStream(System.IO.Path.ChangeExtension(background_name, ".png"), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete))
                     {
                         var bmpImage = new FormatConvertedBitmap(BitmapDecoder.Create(stream, BitmapCreateOptions.IgnoreImageCache, BitmapCacheOption.Default).Frames[0], PixelFormats.Pbgra32, null, 0.0);
 
@@ -1223,7 +1225,7 @@ namespace EyeMoT_GameViewer
 
                         if (Line_ViewFlag)
                         {
-                            gazeplot_bitmap = new RenderTargetBitmap(Resolution[0], Resolution[1], 96d, 96d, PixelFormats.Pbgra32);
+                            line_bitmap = new RenderTargetBitmap(Resolution[0], Resolution[1], 96d, 96d, PixelFormats.Pbgra32);
                             l.Calc(Color_a, PointvalueColor, pointvalue_calc, GazeXY, Resolution, 0, slider_after, radius, true, pointvalue, line_bitmap);
                             line_bitmap = l.line_bitmap;
                             image_line.Source = line_bitmap;
@@ -1281,7 +1283,7 @@ namespace EyeMoT_GameViewer
                 String[] items4 = time[(int)slider.Value].ToString().Split('.');
                 string savename;
 
-                savename = items3[0] + "_" + items4[0] + (items4.Length > 1 ? items4[1] : "") + "s";
+                savename = System.IO.Path.ChangeExtension(background_name, null) + "_" + items4[0] + (items4.Length > 1 ? items4[1] : "") + "s";
                 savename += "_LV";
                 if (Heatmap_ViewFlag) savename += "_HM";
                 if (Line_ViewFlag) savename += "_PL";
@@ -1497,6 +1499,8 @@ namespace EyeMoT_GameViewer
         private void Movie_Click(object sender, RoutedEventArgs e)
         {
             All_Stop();
+            CvVideoWriter writer = null;
+            CvVideoWriter writer2 = null;
             
             try
             {
@@ -1519,13 +1523,13 @@ namespace EyeMoT_GameViewer
                 System.Drawing.Bitmap line = new Bitmap(Resolution[0], Resolution[1], System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                 line.MakeTransparent();
 
-                String save_fileName_avi_Line = items3[0] + "_LV_HM.avi";
-                String save_fileName_avi_Line2 = items3[0] + "_LV_Line.avi";
+                String save_fileName_avi_Line = System.IO.Path.ChangeExtension(background_name, null) + "_LV_HM.avi";
+                String save_fileName_avi_Line2 = System.IO.Path.ChangeExtension(background_name, null) + "_LV_Line.avi";
                
                 CvSize s_size = new CvSize(Resolution[0], Resolution[1]);
                 int fourcc = OpenCvSharp.Cv.FOURCC('X', 'V', 'I', 'D');
-                CvVideoWriter writer = new CvVideoWriter(save_fileName_avi_Line, fourcc, 10, s_size);
-                CvVideoWriter writer2 = new CvVideoWriter(save_fileName_avi_Line2, fourcc, 10, s_size);
+                writer = new CvVideoWriter(save_fileName_avi_Line, fourcc, 10, s_size);
+                writer2 = new CvVideoWriter(save_fileName_avi_Line2, fourcc, 10, s_size);
 
                 IplImage convertedImg2 = new IplImage(new CvSize(Resolution[0], Resolution[1]), BitDepth.U8, 3);
                 BitmapConverter.CopyFrom(convertedImg2, img_temp);
@@ -1691,7 +1695,7 @@ namespace EyeMoT_GameViewer
                 System.Windows.MessageBox.Show("Complete!!");
 
             }
-            catch (System.Exception) { progressGrid.Visibility = Visibility.Hidden; System.Windows.MessageBox.Show("Error."); }
+            catch (System.Exception) { if (writer != null) writer.Dispose(); if (writer2 != null) writer2.Dispose(); progressGrid.Visibility = Visibility.Hidden; System.Windows.MessageBox.Show("Error."); }
         }
 
 
